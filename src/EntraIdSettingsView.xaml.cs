@@ -1,0 +1,50 @@
+using System.Windows.Controls;
+using System.Windows; // Add this for RoutedEventArgs
+
+namespace DSInternals.Win32.WebAuthn.Fido2UI
+{
+    /// <summary>
+    /// Interaction logic for EntraIdSettingsView.xaml
+    /// </summary>
+    public partial class EntraIdSettingsView : UserControl
+    {
+        public EntraIdSettingsView()
+        {
+            InitializeComponent();
+            this.Loaded += EntraIdSettingsView_Loaded;
+        }
+
+        /// <summary>
+        /// PasswordBox.Password is not a dependency property and cannot be bound, so the secret is
+        /// copied both ways by hand. This only happens when the DataContext is already the settings
+        /// view model at load time.
+        /// </summary>
+        private void EntraIdSettingsView_Loaded(object sender, RoutedEventArgs e)
+        {
+            // Initial sync of the PasswordBox content with the ViewModel
+            if (this.DataContext is EntraIdSettingsViewModel viewModel)
+            {
+                // Set the initial password
+                ClientSecretBox.Password = viewModel.ClientSecret;
+                
+                // When password changes, update the ViewModel
+                ClientSecretBox.PasswordChanged += (s, args) =>
+                {
+                    viewModel.ClientSecret = ClientSecretBox.Password;
+                };
+                
+                // When ViewModel changes, update the password box
+                ((EntraIdSettingsViewModel)this.DataContext).PropertyChanged += (s, args) =>
+                {
+                    if (args.PropertyName == nameof(EntraIdSettingsViewModel.ClientSecret))
+                    {
+                        // Setting Password raises PasswordChanged, which writes back to the view
+                        // model. The equality check in the ClientSecret setter stops that from
+                        // looping.
+                        ClientSecretBox.Password = viewModel.ClientSecret;
+                    }
+                };
+            }
+        }
+    }
+} 
