@@ -11,6 +11,8 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
         public EntraIdSettingsView()
         {
             InitializeComponent();
+            // The container's singleton, the same view model MainWindow drives at startup.
+            DataContext = ((App)Application.Current).Container.Resolve(typeof(IEntraIdSettingsViewModel));
             this.Loaded += EntraIdSettingsView_Loaded;
         }
 

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
-using Prism.Events;
 using System.Windows;
 
 namespace DSInternals.Win32.WebAuthn.Fido2UI

@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -150,8 +153,8 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
         }
         
         /// <summary>
-        /// Clears every tab and puts back a single new tab that carries the Entra Passkey Manager
-        /// content, then hides the menu.
+        /// Clears every tab and puts back only the Entra Passkey Manager tab itself, then hides the
+        /// menu.
         /// </summary>
         private void ConfigureSimpleUserMode()
         {
@@ -166,11 +169,7 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
                     // MainWindow.xaml. If nothing matches, all tabs are kept.
                     if (tab.Header.ToString() == "Entra Passkey Manager")
                     {
-                        entraPasskeyTab = new TabItem
-                        {
-                            Header = "Entra Passkey Manager",
-                            Content = tab.Content
-                        };
+                        entraPasskeyTab = tab;
                         break;
                     }
                 }
@@ -210,6 +209,98 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
                 if (foundChild != null) return foundChild;
             }
             return null;
+        }
+
+        private static readonly JsonSerializerOptions ResponseJsonOptions = new JsonSerializerOptions
+        {
+            WriteIndented = true,
+            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+            Converters = { new JsonStringEnumConverter() }
+        };
+
+        /// <summary>
+        /// Makes a credential for the relying party and user of the Registration tab, in the call
+        /// form LocalPasskeyManagerView uses, and shows it as JSON.
+        /// </summary>
+        private void RegisterButton_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                string relyingPartyId = AttestationOptionsEditor.RelyingPartyIdTextBox.Text.Trim();
+                string userName = AttestationOptionsEditor.UserNameTextBox.Text.Trim();
+                if (relyingPartyId.Length == 0 || userName.Length == 0)
+                {
+                    AttestationResponseTextBox.Text = "Enter the relying party ID and the user name.";
+                    return;
+                }
+
+                var credential = new WebAuthnApi().AuthenticatorMakeCredential(
+                    new RelyingPartyInformation { Id = relyingPartyId, Name = relyingPartyId },
+                    new UserInformation { Id = Encoding.UTF8.GetBytes(userName), Name = userName, DisplayName = userName },
+                    RandomNumberGenerator.GetBytes(32),
+                    UserVerificationRequirement.Preferred,
+                    AttestationOptionsEditor.PlatformRadioButton.IsChecked == true ?
+                        AuthenticatorAttachment.Platform :
+                        AuthenticatorAttachment.CrossPlatform,
+                    true,
+                    [COSE.Algorithm.ES256, COSE.Algorithm.RS256],
+                    AttestationConveyancePreference.Direct,
+                    60000,
+                    null,
+                    EnterpriseAttestationType.None,
+                    null,
+                    LargeBlobSupport.None,
+                    false,
+                    false,
+                    false,
+                    null,
+                    default(WindowHandle));
+                AttestationResponseTextBox.Text = JsonSerializer.Serialize(credential, ResponseJsonOptions);
+            }
+            catch (Exception ex)
+            {
+                AttestationResponseTextBox.Text = $"Error: {ex.Message}";
+            }
+        }
+
+        /// <summary>
+        /// Gets an assertion for the relying party of the Authentication tab and shows it as JSON.
+        /// </summary>
+        private void AuthenticateButton_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                string relyingPartyId = AssertionOptionsEditor.RelyingPartyIdTextBox.Text.Trim();
+                if (relyingPartyId.Length == 0)
+                {
+                    AssertionResponseTextBox.Text = "Enter the relying party ID.";
+                    return;
+                }
+
+                var assertion = new WebAuthnApi().AuthenticatorGetAssertion(
+                    relyingPartyId, RandomNumberGenerator.GetBytes(32), UserVerificationRequirement.Preferred, default(WindowHandle));
+                AssertionResponseTextBox.Text = JsonSerializer.Serialize(assertion, ResponseJsonOptions);
+            }
+            catch (Exception ex)
+            {
+                AssertionResponseTextBox.Text = $"Error: {ex.Message}";
+            }
+        }
+
+        /// <summary>
+        /// Lists the platform credentials, of one relying party when the filter is filled in.
+        /// </summary>
+        private void ListCredentialsButton_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var credentials = WebAuthnApi.GetPlatformCredentialList(CredentiaManager.RelyingPartyFilterTextBox.Text.Trim());
+                CredentialManagerResponseTextBox.Text = JsonSerializer.Serialize(credentials, ResponseJsonOptions);
+            }
+            catch (Exception ex)
+            {
+                CredentialManagerResponseTextBox.Text = $"Error: {ex.Message}";
+            }
         }
 
         /// <summary>

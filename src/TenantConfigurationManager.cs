@@ -90,7 +90,7 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
         /// </summary>
         private readonly string _configFilePath;
         /// <summary>
-        /// In memory the secrets are plain text; they are encrypted only on add or update and
+        /// In memory the secrets are plain text; they are encrypted only in the saved file and
         /// decrypted on load.
         /// </summary>
         private List<TenantConfiguration> _configurations;
@@ -204,9 +204,6 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
                         config.IsDefault = false;
                 }
 
-                // Encrypt client secret before storing if it's not empty
-                configuration.ClientSecret = SecureStorage.EncryptString(configuration.ClientSecret);
-                
                 // The object is stored by reference, so later changes the caller makes to it
                 // change the list too.
                 _configurations.Add(configuration);
@@ -262,12 +259,12 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
                 existingConfig.Name = configuration.Name;
                 existingConfig.TenantId = configuration.TenantId;
                 existingConfig.ClientId = configuration.ClientId;
-                // Encrypt client secret before storing if it's not empty
+                // A new secret replaces the stored one; it is encrypted when saved
                 if (!string.IsNullOrEmpty(configuration.ClientSecret))
                 {
                     // An empty secret in the update keeps the stored one, so an update cannot
                     // clear a secret.
-                    existingConfig.ClientSecret = SecureStorage.EncryptString(configuration.ClientSecret);
+                    existingConfig.ClientSecret = configuration.ClientSecret;
                 }
                 existingConfig.IsDefault = configuration.IsDefault;
                 // Every update also counts as use.
@@ -477,14 +474,14 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
         {
             try
             {
-                // Create copies before saving
+                // Copies with the secrets encrypted; the list in memory keeps them plain
                 var encryptedConfigs = _configurations.Select(c => new TenantConfiguration
                 {
                     Id = c.Id,
                     Name = c.Name,
                     TenantId = c.TenantId,
                     ClientId = c.ClientId,
-                    ClientSecret = c.ClientSecret,
+                    ClientSecret = SecureStorage.EncryptString(c.ClientSecret),
                     IsDefault = c.IsDefault,
                     LastUsed = c.LastUsed
                 }).ToList();
