@@ -55,6 +55,15 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
             // This async void call is not awaited, so the constructor returns before the domains
             // arrive. Exceptions are handled inside the method.
             LoadDomainsAsync();
+
+            // The tab is built before startup sign-in, so the domains load again once signed in.
+            _authService.AuthenticationStateChanged += (s, e) =>
+            {
+                if (_authService.IsAuthenticated)
+                {
+                    LoadDomainsAsync();
+                }
+            };
         }
 
         /// <summary>

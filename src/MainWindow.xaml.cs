@@ -214,8 +214,7 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
         private static readonly JsonSerializerOptions ResponseJsonOptions = new JsonSerializerOptions
         {
             WriteIndented = true,
-            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
-            Converters = { new JsonStringEnumConverter() }
+            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
         };
 
         /// <summary>

@@ -22,11 +22,19 @@ namespace CredentialManager.Tests
             return viewModel;
         }
 
+        /// <summary>
+        /// As in the program, the tab is built before sign-in; the domains arrive with the sign-in.
+        /// </summary>
         [Fact]
-        public async Task SignedIn_DomainsLoadDefaultFirst_AndTakenNameIsInvalid_FreeNameValid()
+        public async Task SignIn_LoadsDomainsDefaultFirst_AndTakenNameIsInvalid_FreeNameValid()
         {
-            var viewModel = await LoadedViewModelAsync(await TestSupport.SignedInAsync());
+            var service = TestSupport.NewAuthService(TestSupport.ClientSecret);
+            var viewModel = await LoadedViewModelAsync(service);
+            Assert.Equal("login.microsoftonline.com", viewModel.SelectedDomain);
 
+            Assert.True(await service.AuthenticateAsync());
+
+            await TestSupport.Until(() => viewModel.SelectedDomain == "galvedor.example" && !viewModel.IsOperationInProgress);
             Assert.Equal(new[] { "galvedor.example", "galvedor-demo.onmicrosoft.com" }, viewModel.AvailableDomains);
             Assert.Equal("galvedor.example", viewModel.SelectedDomain);
 
