@@ -40,7 +40,7 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
                 _entraIdClient = entraIdClient ?? throw new ArgumentNullException(nameof(entraIdClient));
 
             // The command re-queries CanExecute when any of these properties changes. UpnUsername
-            // and IsCheckingUsername are not observed, although CanExecute reads them.
+            // is not observed; each change of it starts a check, which changes IsCheckingUsername.
             AddUserCommand = new DelegateCommand(ExecuteAddUserCommand, CanExecuteAddUserCommand)
                 .ObservesProperty(() => FirstName)
                 .ObservesProperty(() => LastName)
@@ -48,7 +48,8 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
                 .ObservesProperty(() => Department)
                 .ObservesProperty(() => JobTitle)
                 .ObservesProperty(() => SelectedDomain)
-                .ObservesProperty(() => IsUsernameValid);
+                .ObservesProperty(() => IsUsernameValid)
+                .ObservesProperty(() => IsCheckingUsername);
 
             ClearCommand = new DelegateCommand(ExecuteClearCommand);
 
@@ -83,7 +84,8 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
                 .ObservesProperty(() => Department)
                 .ObservesProperty(() => JobTitle)
                 .ObservesProperty(() => SelectedDomain)
-                .ObservesProperty(() => IsUsernameValid);
+                .ObservesProperty(() => IsUsernameValid)
+                .ObservesProperty(() => IsCheckingUsername);
                 ClearCommand = new DelegateCommand(ExecuteClearCommand);
 
                 // Load available domains
@@ -145,7 +147,7 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
                     // UPN from UpnUsername and SelectedDomain rather than reading FullUpn.
                     UpdateFullUpn();
                     // This is fire-and-forget. Checks started by quick edits can finish out of
-                    // order, and the last one to finish sets IsUsernameValid.
+                    // order; only a check whose UPN is still the current one sets IsUsernameValid.
                     ValidateUsernameAsync();
                 }
             }
@@ -516,6 +518,10 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
 
                     // Search for users with this UPN to check if it already exists
                     var existingUsers = await _entraIdClient.SearchUsersAsync(fullUpnToCheck);
+                    if (fullUpnToCheck != $"{UpnUsername}@{SelectedDomain}")
+                    {
+                        return;
+                    }
 
                     // Check if any user has this exact UPN
                     if (existingUsers != null && existingUsers.Any(u => 

@@ -19,13 +19,14 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
         /// <summary>
         /// PasswordBox.Password is not a dependency property and cannot be bound, so the secret is
         /// copied both ways by hand. This only happens when the DataContext is already the settings
-        /// view model at load time.
+        /// view model at load time, and only at the first load, so the handlers are added once.
         /// </summary>
         private void EntraIdSettingsView_Loaded(object sender, RoutedEventArgs e)
         {
             // Initial sync of the PasswordBox content with the ViewModel
             if (this.DataContext is EntraIdSettingsViewModel viewModel)
             {
+                this.Loaded -= EntraIdSettingsView_Loaded;
                 // Set the initial password
                 ClientSecretBox.Password = viewModel.ClientSecret;
                 

@@ -260,7 +260,7 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
                     LogToFile($"Authentication successful via service. Token length={AccessToken?.Length ?? 0}, IsAuthenticated={IsAuthenticated}");
                     
                     // Show notification only for manual authentication, not for automatic one at startup
-                    if (_initialAuthenticationAttempted && !_isAutomaticAuthentication)
+                    if (!_isAutomaticAuthentication)
                     {
                         ShowNotification("Authentication successful. Access token received.");
                     }
@@ -351,16 +351,16 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
         
         private void ShowError(string message)
         {
-            // The message travels as a query-style Message parameter to the dialog registered as
-            // NotificationDialog. A null callback means the result is ignored.
-            var parameters = new DialogParameters($"Message={message}");
+            // The message travels escaped as a query-style Message parameter to the dialog
+            // registered as NotificationDialog. A null callback means the result is ignored.
+            var parameters = new DialogParameters($"Message={Uri.EscapeDataString(message)}");
             _dialogService.ShowDialog("NotificationDialog", parameters, null);
             LogToFile("ERROR: " + message);
         }
         
         private void ShowNotification(string message)
         {
-            var parameters = new DialogParameters($"Message={message}");
+            var parameters = new DialogParameters($"Message={Uri.EscapeDataString(message)}");
             _dialogService.ShowDialog("NotificationDialog", parameters, null);
             LogToFile("INFO: " + message);
         }

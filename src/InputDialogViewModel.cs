@@ -170,8 +170,9 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
                     // Remove spaces and convert to lowercase for UPN format
                     suggestion = suggestion.Replace(" ", "").ToLower();
 
-                    // Set the UPN prefix only
+                    // Set the UPN prefix; the flag stops its setter, so the UPN is rebuilt here
                     UpnUsername = suggestion;
+                    Upn = $"{suggestion}@{_tenantDomain}";
                 }
             }
             finally

@@ -86,6 +86,9 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
                         var domains = await _entraIdClient.GetTenantDomainsAsync();
                         if (domains != null && domains.Count > 0)
                         {
+                            // Cleared again after the query, so a load that overlapped this one
+                            // leaves no duplicates
+                            cboRelyingParties.Items.Clear();
                             // Add to ComboBox
                             foreach (var domain in domains)
                             {

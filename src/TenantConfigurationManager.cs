@@ -100,7 +100,7 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
         /// </summary>
         private readonly System.Threading.SemaphoreSlim _semaphore = new System.Threading.SemaphoreSlim(1, 1);
         /// <summary>
-        /// Set only once loading has returned, even if the load fell back to an empty list.
+        /// Set only once loading has succeeded; a failed load is tried again by the next call.
         /// </summary>
         private bool _isInitialized;
         
@@ -402,8 +402,8 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
                 if (_isInitialized)
                     return;
 
-                // Loading errors are absorbed there, so this always marks the manager initialized,
-                // even with an empty list.
+                // A file that cannot be read or parsed throws here, so the manager stays
+                // uninitialized and no save can overwrite the stored tenants.
                 await LoadConfigurationsAsync();
                 _isInitialized = true;
             }
@@ -459,11 +459,11 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
             }
             catch (Exception ex)
             {
-                // If there's an error loading the configurations, start with an empty list
+                // If there's an error loading the configurations, nothing of the file is kept in memory
                 LogToFile($"Error loading tenant configurations: {ex.Message}");
-                // A damaged file yields an empty list, and the next save overwrites it, so the
-                // earlier entries are lost.
+                // Rethrown so the caller sees the failure and the file is kept as it is.
                 _configurations = new List<TenantConfiguration>();
+                throw;
             }
         }
 
@@ -489,7 +489,7 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
                 var options = new JsonSerializerOptions { WriteIndented = true };
                 string json = JsonSerializer.Serialize(encryptedConfigs, options);
                 // The whole file is rewritten each time; a crash mid-write can leave it truncated,
-                // which the next load treats as empty.
+                // which the next load refuses.
                 File.WriteAllText(_configFilePath, json);
             }
             catch (Exception ex)

@@ -25,7 +25,14 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
 
         private async Task LoadConfigurationsAsync()
         {
-            TenantList.ItemsSource = await _tenantManager.GetAllConfigurationsAsync();
+            try
+            {
+                TenantList.ItemsSource = await _tenantManager.GetAllConfigurationsAsync();
+            }
+            catch (Exception ex)
+            {
+                StatusText.Text = ex.Message;
+            }
         }
 
         private void TenantList_SelectionChanged(object sender, SelectionChangedEventArgs e)

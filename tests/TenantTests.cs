@@ -104,6 +104,21 @@ namespace CredentialManager.Tests
         }
 
         [Fact]
+        public async Task Load_DamagedFile_RefusesChanges_AndKeepsTheFile()
+        {
+            string folder = Path.Combine(TestSupport.NewDataFolder(), "Galvedor", "CredentialManager");
+            Directory.CreateDirectory(folder);
+            string file = Path.Combine(folder, "tenant_configurations.json");
+            const string damaged = "[ { \"Id\": \"";
+            File.WriteAllText(file, damaged);
+            var manager = new TenantConfigurationManager();
+
+            await Assert.ThrowsAnyAsync<Exception>(() => manager.AddConfigurationAsync(Tenant("New")));
+            await Assert.ThrowsAnyAsync<Exception>(() => manager.GetAllConfigurationsAsync());
+            Assert.Equal(damaged, File.ReadAllText(file));
+        }
+
+        [Fact]
         public async Task DefaultConfiguration_ReachesAuthenticationService_AtCreationAndOnChange()
         {
             var manager = NewManager();

@@ -61,10 +61,12 @@ namespace CredentialManager.Tests
             viewModel.EmployeeId = "E100";
             viewModel.Department = "Security";
             viewModel.JobTitle = "Engineer";
+            bool enabledAtLastChange = false;
+            viewModel.AddUserCommand.CanExecuteChanged += (s, e) => enabledAtLastChange = viewModel.AddUserCommand.CanExecute(null);
             viewModel.FirstName = "New";
             viewModel.LastName = lastName;
             await TestSupport.Until(() => viewModel.IsUsernameValid && !viewModel.IsCheckingUsername);
-            Assert.True(viewModel.AddUserCommand.CanExecute(null));
+            Assert.True(enabledAtLastChange);
 
             viewModel.AddUserCommand.Execute(null);
 
@@ -73,6 +75,21 @@ namespace CredentialManager.Tests
             Assert.Equal(string.Empty, viewModel.UpnUsername);
             var found = Assert.Single(await new EntraIdClient(service).SearchUsersAsync(upn));
             Assert.Equal($"New {lastName}", found.DisplayName);
+        }
+
+        [Fact]
+        public void InputDialog_NameEditedAfterInitialize_RebuildsUpn()
+        {
+            var viewModel = new InputDialogViewModel();
+            var parameters = new Prism.Services.Dialogs.DialogParameters();
+            parameters.Add("FirstName", "Ann");
+            parameters.Add("LastName", "Lee");
+            parameters.Add("AvailableDomains", new[] { "galvedor.example" });
+            viewModel.Initialize(parameters);
+
+            viewModel.FirstName = "Bob";
+
+            Assert.Equal("bob.lee@galvedor.example", viewModel.Upn);
         }
 
         [Fact]
