@@ -293,7 +293,7 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
         {
             try
             {
-                var credentials = WebAuthnApi.GetPlatformCredentialList(CredentiaManager.RelyingPartyFilterTextBox.Text.Trim());
+                var credentials = WebAuthnApi.GetPlatformCredentialList(CredentialManager.RelyingPartyFilterTextBox.Text.Trim());
                 CredentialManagerResponseTextBox.Text = JsonSerializer.Serialize(credentials, ResponseJsonOptions);
             }
             catch (Exception ex)
