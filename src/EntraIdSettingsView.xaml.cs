@@ -1,5 +1,5 @@
 using System.Windows.Controls;
-using System.Windows; // Add this for RoutedEventArgs
+using System.Windows;
 
 namespace DSInternals.Win32.WebAuthn.Fido2UI
 {
@@ -37,7 +37,7 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
                 };
                 
                 // When ViewModel changes, update the password box
-                ((EntraIdSettingsViewModel)this.DataContext).PropertyChanged += (s, args) =>
+                viewModel.PropertyChanged += (s, args) =>
                 {
                     if (args.PropertyName == nameof(EntraIdSettingsViewModel.ClientSecret))
                     {

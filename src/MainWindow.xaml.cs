@@ -93,7 +93,6 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
             {
                 // Get the tenant configuration manager from the container
                 var tenantManager = ((App)Application.Current).Container.Resolve<ITenantConfigurationManager>();
-                var dialogService = ((App)Application.Current).Container.Resolve<Prism.Services.Dialogs.IDialogService>();
                 
                 // Check if any tenant configurations exist
                 var configurations = await tenantManager.GetAllConfigurationsAsync();
@@ -309,9 +308,6 @@ namespace DSInternals.Win32.WebAuthn.Fido2UI
         private void MainWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             LogToFile("Application is closing");
-            
-            var app = ((App)Application.Current);
-            var dialogService = app.Container.Resolve<Prism.Services.Dialogs.IDialogService>();
             
             // Shut down the application
             Application.Current.Shutdown();
